@@ -564,7 +564,8 @@ namespace PrinterManager
                     // The height is clamped to between 350 and 500. Example: three diagnostics and
                     // two printers give 80 + 105 + 70 + 70 = 325, which is raised to 350.
                     int height = Math.Max(350, Math.Min(500, contentHeight)); // 限制高度在350-500之间
-                    pictureBox1.Height = height;
+                    // A pass queued by the Paint handler keeps the height that Paint measured.
+                    if (!_isUpdatingLayout) pictureBox1.Height = height;
                     // The width is capped at 700 and otherwise leaves a 20 pixel gap on each side
                     // of the panel.
                     pictureBox1.Width = Math.Min(700, mainPanel.Width - 40); // 限制宽度
@@ -1802,6 +1803,9 @@ namespace PrinterManager
             // Diagnostics are refreshed after the clear finishes, so the pending-jobs row can turn
             // normal on the next paint.
             await ClearPendingPrintJobsAsync(progress);
+            // Mono ignores Close on a form that the result message box has disabled, so the
+            // dialog is closed again once that box is gone.
+            progressForm.Close();
             RefreshDiagnosticsAndUI();
         }
 
@@ -1999,7 +2003,11 @@ namespace PrinterManager
                         this.BeginInvoke(new Action(() =>
                         {
                             if (!_isUpdatingLayout)
+                            {
+                                _isUpdatingLayout = true;
                                 UpdateResultLayout();
+                                _isUpdatingLayout = false;
+                            }
                         }));
                     }
                 }

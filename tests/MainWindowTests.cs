@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+
+namespace PrinterManager.Tests
+{
+    public class MainWindowTests
+    {
+        [Fact]
+        public void J1_MainWindowOpensOnTheAutomaticSearchScreen()
+        {
+            using (var machine = new Machine(""))
+            {
+                var main = machine.Start();
+                Assert.Same(main, machine.Auto.ParentMainForm);
+                Assert.True(machine.Auto.Visible);
+                Assert.Equal(180, Machine.Get<PictureBox>(machine.Auto, "PicScan").Image.Width);
+                Assert.NotNull(machine.Find("自动搜索打印机"));
+                Assert.NotNull(machine.Find("能够自动识别电脑连接的大多数常用打印机型号"));
+                Assert.NotNull(machine.Find("如未能识别到打印机型号或未能找到驱动"));
+
+                Func<bool> centred = () =>
+                {
+                    var button = machine.Find("开始扫描");
+                    return Math.Abs(button.Left + button.Width / 2 - button.Parent.Width / 2) <= 1;
+                };
+                Assert.True(centred());
+                main.Width += 200;
+                Machine.WaitFor(() => machine.Find("开始扫描").Left > 400 && centred());
+            }
+        }
+
+        [Fact]
+        public void J8_OpenChildFormSwitchesToTheSearchScreenAndBack()
+        {
+            using (var machine = new Machine(""))
+            {
+                var main = machine.Start();
+                main.OpenChildForm("search", "HP LaserJet M404n");
+                Machine.Pump(200);
+                Assert.False(machine.Auto.Visible);
+                var keyword = (TextBox)machine.Find("HP LaserJet M404n");
+                Assert.IsType<Search>(keyword.Parent);
+
+                main.OpenChildForm("auto", null);
+                Machine.Pump(200);
+                Assert.True(machine.Auto.Visible);
+                Assert.True(keyword.IsDisposed);
+                Assert.NotNull(machine.Find("开始扫描"));
+            }
+        }
+
+        [Fact]
+        public void J10_LoggerAppendsTheLineToTheDaysLogFile()
+        {
+            string message = "测试日志 " + Guid.NewGuid();
+            Auto.Logger.Warn(message);
+
+            string logFile = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "PrinterManager", "Logs", $"PrinterDebug_{DateTime.Now:yyyyMMdd}.log");
+            Assert.Contains(File.ReadAllLines(logFile), line =>
+                Regex.IsMatch(line, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d \| WARN \| " + Regex.Escape(message) + "$"));
+        }
+    }
+}
