@@ -1421,7 +1421,7 @@ namespace PrinterManager
             var cleaned = printerName.Trim();
             
             // 移除常见后缀
-            var suffixes = new[] { "在", "on", "打印机", "Printer", "驱动", "Driver" };
+            var suffixes = new[] { "驱动", "Driver", "在", "on", "打印机", "Printer" };
             foreach (var suffix in suffixes)
             {
                 // The suffixes are checked in a fixed order and each one is stripped at most once.
