@@ -224,6 +224,7 @@ namespace PrinterManager
                 mainPanel.Controls.Clear();
                 mainPanel.AutoScroll = false;
                 _isScanning = false;
+                if (pictureBox1 != null) pictureBox1.Visible = false;
 
                 PicScan = new PictureBox
                 {
@@ -682,9 +683,9 @@ namespace PrinterManager
                 {
                     using (var stream = assembly.GetManifestResourceStream(resourceKey))
                     {
-                        // Image.FromStream requires the stream to stay open for the lifetime of
-                        // the image, but the stream is disposed when this using block ends.
-                        if (stream != null) return Image.FromStream(stream);
+                        // The image is copied, because the stream is disposed when this using
+                        // block ends and Image.FromStream needs it for the image's lifetime.
+                        if (stream != null) using (var image = Image.FromStream(stream)) return new Bitmap(image);
                     }
                 }
 
@@ -1191,8 +1192,8 @@ namespace PrinterManager
                 }
 
                 // The USB controller association is only searched for USB device IDs. Each
-                // Dependent value is a WMI object path that embeds the device ID, so a substring
-                // test is enough.
+                // Dependent value is a WMI object path that embeds the device ID with each
+                // backslash doubled, so a substring test of the escaped ID is enough.
                 if (deviceId.Contains("USB\\"))
                 {
                     using (var usbSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_USBControllerDevice"))
@@ -1201,9 +1202,7 @@ namespace PrinterManager
                         foreach (ManagementObject usbObj in collection)
                         {
                             string dependent = usbObj["Dependent"]?.ToString() ?? "";
-                            // The device ID is compared as raw text here, while the WMI object
-                            // path may contain its own escaping.
-                            if (dependent.Contains(deviceId))
+                            if (dependent.Contains(deviceId.Replace("\\", "\\\\")))
                             {
                                 return true;
                             }
@@ -1617,12 +1616,12 @@ namespace PrinterManager
                     {
                         foreach (ManagementObject service in searcher.Get())
                         {
-                            // The start mode is changed to "Auto" through WMI because
-                            // ServiceController cannot change it. Only the first matching service
-                            // is used.
+                            // The start mode is changed to automatic through WMI because
+                            // ServiceController cannot change it; ChangeStartMode takes "Automatic",
+                            // while StartMode reads "Auto". Only the first matching service is used.
                             if (service["StartMode"] != null && service["StartMode"].ToString() != "Auto")
                             {
-                                object[] args = { "Auto" };
+                                object[] args = { "Automatic" };
                                 service.InvokeMethod("ChangeStartMode", args);
                             }
                             break;

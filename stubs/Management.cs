@@ -101,14 +101,21 @@ namespace System.Management
             }
         }
 
-        /// <summary>Win32_Service.ChangeStartMode; 0 is WMI's success.</summary>
+        private static readonly string[] StartModes = { "Boot", "System", "Automatic", "Manual", "Disabled" };
+
+        /// <summary>
+        /// Win32_Service.ChangeStartMode: 0 is WMI's success, 21 an invalid parameter. StartMode
+        /// reads "Auto" for "Automatic".
+        /// </summary>
         public object InvokeMethod(string methodName, object[] args)
         {
             if (!ClassName.Equals("Win32_Service", StringComparison.OrdinalIgnoreCase) ||
                 methodName != "ChangeStartMode")
                 throw new InvalidOperationException($"{ClassName} 没有方法 {methodName}");
 
-            Put("StartMode", args[0].ToString());
+            string mode = StartModes.FirstOrDefault(m => m.Equals(args[0]?.ToString(), StringComparison.OrdinalIgnoreCase));
+            if (mode == null) return 21u;
+            Put("StartMode", mode == "Automatic" ? "Auto" : mode);
             return 0u;
         }
 

@@ -33,7 +33,14 @@ namespace System.ServiceProcess
         public ServiceControllerStatus Status =>
             (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), Service()["State"]?.ToString(), true);
 
-        public void Start() => Service().Put("State", "Running");
+        /// <summary>The service manager refuses to start a disabled service.</summary>
+        public void Start()
+        {
+            var service = Service();
+            if (string.Equals(service["StartMode"]?.ToString(), "Disabled", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"无法启动已禁用的服务 {_name}");
+            service.Put("State", "Running");
+        }
 
         public void Stop() => Service().Put("State", "Stopped");
 

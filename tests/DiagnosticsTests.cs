@@ -9,7 +9,7 @@ namespace PrinterManager.Tests
     {
         private const string Printer =
             "[Win32_PnPEntity]\nName=HP LaserJet Pro M404n\nDeviceID=USBPRINT\\HP\\1\nHardwareID=USBPRINT\\HP\nStatus=OK\n";
-        private const string StoppedSpooler = "[Win32_Service]\nName=Spooler\nState=Stopped\nStartMode=Manual\n";
+        private const string StoppedSpooler = "[Win32_Service]\nName=Spooler\nState=Stopped\nStartMode=Disabled\n";
         private const string RunningSpooler = "[Win32_Service]\nName=Spooler\nState=Running\nStartMode=Auto\n";
 
         private static bool FixDialogOpen() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "正在修复");

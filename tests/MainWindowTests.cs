@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -17,7 +18,12 @@ namespace PrinterManager.Tests
                 var main = machine.Start();
                 Assert.Same(main, machine.Auto.ParentMainForm);
                 Assert.True(machine.Auto.Visible);
-                Assert.Equal(180, Machine.Get<PictureBox>(machine.Auto, "PicScan").Image.Width);
+                using (var screen = new Bitmap(1, 1))
+                using (var graphics = Graphics.FromImage(screen))
+                {
+                    graphics.CopyFromScreen(Machine.Get<PictureBox>(machine.Auto, "PicScan").PointToScreen(new Point(90, 90)), Point.Empty, screen.Size);
+                    Assert.Equal(Color.FromArgb(230, 230, 230).ToArgb(), screen.GetPixel(0, 0).ToArgb());
+                }
                 Assert.NotNull(machine.Find("自动搜索打印机"));
                 Assert.NotNull(machine.Find("能够自动识别电脑连接的大多数常用打印机型号"));
                 Assert.NotNull(machine.Find("如未能识别到打印机型号或未能找到驱动"));

@@ -62,7 +62,7 @@ DeviceID=USBPRINT\NONAME\9
 HardwareID=USBPRINT\NONAME
 Status=OK
 [Win32_USBControllerDevice]
-Dependent=\\PC\root\cimv2:Win32_PnPEntity.DeviceID=""USB\VID_04A9&PID_2676\8""
+Dependent=\\PC\root\cimv2:Win32_PnPEntity.DeviceID=""USB\\VID_04A9&PID_2676\\8""
 [Win32_Printer]
 Name=Brother HL-L2350DW 打印机
 WorkOffline=False
@@ -172,7 +172,10 @@ WorkOffline=False
                 machine.Scan();
                 machine.Click("重新检测");
 
-                Assert.NotNull(machine.Find("开始扫描"));
+                var button = machine.Find("开始扫描");
+                int left = button.Left;
+                machine.Main.Width -= 200;
+                Machine.WaitFor(() => button.Left < left && System.Math.Abs(button.Left + button.Width / 2 - button.Parent.Width / 2) <= 1);
                 Assert.Null(machine.Find("扫描完成时间"));
                 Assert.Empty(Machine.Get<System.Collections.IList>(machine.Auto, "_scanResults"));
                 Assert.Empty(machine.DrawnModels());
