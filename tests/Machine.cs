@@ -110,6 +110,13 @@ namespace PrinterManager.Tests
 
         public void Click(string text) => ((Button)Find(text)).PerformClick();
 
+        /// <summary>开始扫描 sits in the middle of its panel.</summary>
+        public bool StartButtonCentred()
+        {
+            var button = Find("开始扫描");
+            return Math.Abs(button.Left + button.Width / 2 - button.Parent.Width / 2) <= 1;
+        }
+
         /// <summary>A click on the result screen's drawing, at a point of pictureBox1.</summary>
         public void ClickResult(int x, int y)
         {

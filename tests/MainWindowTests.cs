@@ -28,14 +28,9 @@ namespace PrinterManager.Tests
                 Assert.NotNull(machine.Find("能够自动识别电脑连接的大多数常用打印机型号"));
                 Assert.NotNull(machine.Find("如未能识别到打印机型号或未能找到驱动"));
 
-                Func<bool> centred = () =>
-                {
-                    var button = machine.Find("开始扫描");
-                    return Math.Abs(button.Left + button.Width / 2 - button.Parent.Width / 2) <= 1;
-                };
-                Assert.True(centred());
+                Assert.True(machine.StartButtonCentred());
                 main.Width += 200;
-                Machine.WaitFor(() => machine.Find("开始扫描").Left > 400 && centred());
+                Machine.WaitFor(() => machine.Find("开始扫描").Left > 400 && machine.StartButtonCentred());
             }
         }
 

@@ -172,10 +172,9 @@ WorkOffline=False
                 machine.Scan();
                 machine.Click("重新检测");
 
-                var button = machine.Find("开始扫描");
-                int left = button.Left;
+                int left = machine.Find("开始扫描").Left;
                 machine.Main.Width -= 200;
-                Machine.WaitFor(() => button.Left < left && System.Math.Abs(button.Left + button.Width / 2 - button.Parent.Width / 2) <= 1);
+                Machine.WaitFor(() => machine.Find("开始扫描").Left < left && machine.StartButtonCentred());
                 Assert.Null(machine.Find("扫描完成时间"));
                 Assert.Empty(Machine.Get<System.Collections.IList>(machine.Auto, "_scanResults"));
                 Assert.Empty(machine.DrawnModels());
