@@ -1234,17 +1234,21 @@ namespace PrinterManager
                 await Task.Delay(600, cancellationToken);
 
                 List<ManagementObject> allDevices = new List<ManagementObject>();
-                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
-                using (var collection = searcher.Get())
+                // The WMI queries run on a worker thread, so the form and 停止扫描 stay responsive.
+                await Task.Run(() =>
                 {
-                    foreach (ManagementObject device in collection)
+                    using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
+                    using (var collection = searcher.Get())
                     {
-                        // Cancellation is checked per device, so a long WMI enumeration can be
-                        // abandoned. Objects already collected are not disposed on that path.
-                        cancellationToken.ThrowIfCancellationRequested();
-                        allDevices.Add(device);
+                        foreach (ManagementObject device in collection)
+                        {
+                            // Cancellation is checked per device, so a long WMI enumeration can be
+                            // abandoned. Objects already collected are not disposed on that path.
+                            cancellationToken.ThrowIfCancellationRequested();
+                            allDevices.Add(device);
+                        }
                     }
-                }
+                }, cancellationToken);
                 progress.Report(30);
 
                 logProgress.Report($"已查询到{allDevices.Count}个系统设备，正在筛选打印机...");
@@ -1300,7 +1304,7 @@ namespace PrinterManager
 
                 // 直接添加已安装的打印机
                 logProgress.Report("正在检查已安装的打印机...");
-                var installedPrinters = GetInstalledPrinters();
+                var installedPrinters = await Task.Run(() => GetInstalledPrinters());
                 foreach (var installedPrinter in installedPrinters)
                 {
                     // Installed printers are merged only when no scanned device already has
@@ -1309,7 +1313,7 @@ namespace PrinterManager
                     if (!printersList.Any(p => p.Model == installedPrinter.Model))
                     {
                         // 检查打印机是否已连接
-                        installedPrinter.IsConnected = CheckIfPrinterConnected(installedPrinter);
+                        installedPrinter.IsConnected = await Task.Run(() => CheckIfPrinterConnected(installedPrinter));
                         printersList.Add(installedPrinter);
                     }
                 }
@@ -2010,6 +2014,15 @@ namespace PrinterManager
                         }));
                     }
                 }
+
+                // The fonts, brushes and pen are made on every paint, so they are released here.
+                titleFont.Dispose();
+                contentFont.Dispose();
+                smallFont.Dispose();
+                normalBrush.Dispose();
+                errorBrush.Dispose();
+                blueBrush.Dispose();
+                linePen.Dispose();
             }
             catch (Exception ex)
             {

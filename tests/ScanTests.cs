@@ -141,6 +141,36 @@ WorkOffline=False
         }
 
         [Fact]
+        public void J4_StopAnswersWhileTheDeviceQueryIsStillReading()
+        {
+            using (var machine = new Machine(SeveralDevices))
+            {
+                // The machine file becomes a pipe, so the scan's first WMI query waits until the
+                // writer fills it four seconds on.
+                File.Delete(machine.WmiFile);
+                System.Diagnostics.Process.Start("mkfifo", machine.WmiFile).WaitForExit();
+                machine.Start();
+                var writer = new System.Threading.Thread(() =>
+                {
+                    System.Threading.Thread.Sleep(4000);
+                    File.WriteAllText(machine.WmiFile, SeveralDevices);
+                });
+                writer.Start();
+
+                machine.Click("开始扫描");
+                Machine.Pump(1500);
+                machine.Click("停止扫描");
+                Assert.True(writer.IsAlive, "停止扫描 was answered only after the query");
+                Assert.NotNull(machine.Find("开始扫描"));
+
+                writer.Join();
+                Machine.Pump(1000);
+                Assert.NotNull(machine.Find("开始扫描"));
+                Assert.Null(machine.Find("扫描完成时间"));
+            }
+        }
+
+        [Fact]
         public void J8_DownloadOpensTheSearchScreenWithTheModel()
         {
             using (var machine = new Machine(SeveralDevices))
