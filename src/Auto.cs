@@ -164,10 +164,8 @@ namespace PrinterManager
         {
             try
             {
-                string logPath = Path.Combine(Logger.LogDirectory, "PrinterDebug.log");
-
                 // 确保日志目录存在
-                string logDirectory = Path.GetDirectoryName(logPath);
+                string logDirectory = Logger.LogDirectory;
                 if (!string.IsNullOrEmpty(logDirectory) && !Directory.Exists(logDirectory))
                 {
                     Directory.CreateDirectory(logDirectory);
@@ -466,7 +464,6 @@ namespace PrinterManager
                 int panelWidth = mainPanel.Width;
                 int panelHeight = mainPanel.Height;
                 int centerX = panelWidth / 2;
-                int centerY = panelHeight / 2;
 
                 // 1. 计算内容块的总高度 (核心内容块)
                 // 核心内容块: PicScan(180) + 间距(15) + lblauto + 间距(8) + lblauto1 + 间距(5) + lblauto2 + 间距(15) + btnStartScan(50)
@@ -512,7 +509,6 @@ namespace PrinterManager
                 int panelWidth = mainPanel.Width;
                 int panelHeight = mainPanel.Height;
                 int centerX = panelWidth / 2;
-                int centerY = panelHeight / 2;
 
                 // 计算扫描界面内容块高度：PicScanload(120) + 间距(12) + lblload1 + 间距(12) + progressBar(25) + 间距(8) + lblScanLog + 间距(25) + btnStopScan(50)
                 int contentHeight = 120 + 12 + lblload1.Height + 12 + 25 + 8 + lblScanLog.Height + 25 + 50;
@@ -1394,9 +1390,7 @@ namespace PrinterManager
             if (string.IsNullOrWhiteSpace(printerName)) return "未知型号";
             
             // 清理打印机名称，提取型号
-            var cleaned = CleanPrinterName(printerName);
-            
-            return cleaned;
+            return CleanPrinterName(printerName);
         }
 
         /// <summary>
