@@ -15,7 +15,7 @@ namespace PrinterManager.Tests
         private static bool FixDialogOpen() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "正在修复");
 
         [Fact]
-        public void J5_DiagnosticsReflectTheMachine()
+        public void DiagnosticsReflectTheMachine()
         {
             using (var machine = new Machine(Printer + StoppedSpooler, pendingJob: true, registryKey: false))
             {
@@ -35,7 +35,7 @@ namespace PrinterManager.Tests
         }
 
         [Fact]
-        public void J6_FixSetsTheSpoolerToAutoAndStartsIt()
+        public void FixSetsTheSpoolerToAutoAndStartsIt()
         {
             using (var machine = new Machine(Printer + StoppedSpooler))
             {
@@ -53,7 +53,7 @@ namespace PrinterManager.Tests
         }
 
         [Fact]
-        public void J7_FixClearsThePendingJobsAndRestartsTheSpooler()
+        public void FixClearsThePendingJobsAndRestartsTheSpooler()
         {
             using (var machine = new Machine(Printer + RunningSpooler, pendingJob: true))
             {

@@ -11,7 +11,7 @@ namespace PrinterManager.Tests
     public class MainWindowTests
     {
         [Fact]
-        public void J1_MainWindowOpensOnTheAutomaticSearchScreen()
+        public void MainWindowOpensOnTheAutomaticSearchScreen()
         {
             using (var machine = new Machine(""))
             {
@@ -35,7 +35,7 @@ namespace PrinterManager.Tests
         }
 
         [Fact]
-        public void J8_OpenChildFormSwitchesToTheSearchScreenAndBack()
+        public void OpenChildFormSwitchesToTheSearchScreenAndBack()
         {
             using (var machine = new Machine(""))
             {
@@ -55,7 +55,7 @@ namespace PrinterManager.Tests
         }
 
         [Fact]
-        public void J10_LoggerAppendsTheLineToTheDaysLogFile()
+        public void LoggerAppendsTheLineToTheDaysLogFile()
         {
             string message = "测试日志 " + Guid.NewGuid();
             Auto.Logger.Warn(message);

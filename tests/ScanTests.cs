@@ -83,7 +83,7 @@ WorkOffline=False
         }
 
         [Fact]
-        public void J2_ScanListsTheConnectedUniquePrintersTheFiltersKeep()
+        public void ScanListsTheConnectedUniquePrintersTheFiltersKeep()
         {
             using (var machine = new Machine(SeveralDevices))
             {
@@ -106,7 +106,7 @@ WorkOffline=False
         }
 
         [Fact]
-        public void J3_ScanWithNoValidPrinterSaysSo()
+        public void ScanWithNoValidPrinterSaysSo()
         {
             using (var machine = new Machine("[Win32_Printer]\nName=Microsoft Print to PDF\n" + Spooler))
             {
@@ -119,7 +119,7 @@ WorkOffline=False
         }
 
         [Fact]
-        public void J4_StopScanBringsTheStartScreenBackAndDropsTheLateResult()
+        public void StopScanBringsTheStartScreenBackAndDropsTheLateResult()
         {
             using (var machine = new Machine(SeveralDevices))
             {
@@ -141,7 +141,7 @@ WorkOffline=False
         }
 
         [Fact]
-        public void J4_StopAnswersWhileTheDeviceQueryIsStillReading()
+        public void StopAnswersWhileTheDeviceQueryIsStillReading()
         {
             using (var machine = new Machine(SeveralDevices))
             {
@@ -171,7 +171,7 @@ WorkOffline=False
         }
 
         [Fact]
-        public void J8_DownloadOpensTheSearchScreenWithTheModel()
+        public void DownloadOpensTheSearchScreenWithTheModel()
         {
             using (var machine = new Machine(SeveralDevices))
             {
@@ -194,7 +194,7 @@ WorkOffline=False
         }
 
         [Fact]
-        public void J9_ScanAgainBringsTheStartScreenBackAndClearsTheResults()
+        public void ScanAgainBringsTheStartScreenBackAndClearsTheResults()
         {
             using (var machine = new Machine(SeveralDevices))
             {
